@@ -9,6 +9,7 @@ namespace GALREVAN.Authentication.PasswordRecovery.Apis
         public static IServiceCollection AddIdentityPasswordRecoveryServices(this IServiceCollection services, IConfiguration configuration)
         {
             services.AddScoped<IPasswordRecoveryManagerService, PasswordRecoveryManagerService>();
+            services.AddScoped<IPasswordRecoveryTokenProvider, PasswordRecoveryTokenProvider>();
 
             return services;
         }
