@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using GALREVAN.Identity.DB.Entities;
+using GALREVAN.Identity.Models;
 using GALREVAN.Identity.Models.UserModels;
 using System;
 using System.Threading.Tasks;
@@ -80,13 +81,32 @@ namespace GALREVAN.Authentication.PasswordRecovery.Apis.Services
         public async Task<IActionResult> ValidateRecoverPasswordToken(string token)
         {
             bool result = await _passwordRecoveryTokenProvider.ValidateRecoverPasswordToken(token);
+            if (!result)
+            {
+                return ResponseUtils.CreateErrorResult(Code.Forbidden403, "InvalidToken");
+            }
 
-            throw new NotSupportedException();
+            return new OkObjectResult(new ResponseObject<bool>(result));
         }
 
         public async Task<IActionResult> RecoverPassword(UserRecoverPasswordModel model)
         {
-            throw new NotSupportedException();
+            if (!await _passwordRecoveryTokenProvider.ValidateRecoverPasswordToken(model.Token))
+            {
+                return ResponseUtils.CreateErrorResult(Code.Forbidden403, "InvalidToken");
+            }
+
+            IdmUser idmUser = await _userService.FindAsync(Guid.Empty, _passwordRecoveryTokenProvider.GetRecoverPasswordUserId(model.Token));
+            if (idmUser == null)
+            {
+                throw new NotFoundException("UserNotFound");
+            }
+
+            UserBaseModel currentUser = AutoMapperUtils.AutoMap<IdmUser, UserBaseModel>(idmUser);
+            RequestUser requestUser = RequestUserUtils.CreateRequestUser(currentUser);
+            IdmUser result = await _userService.ChangePasswordAsync(Guid.Empty, idmUser, model.NewPassword, requestUser);
+
+            return ResponseUtils.CreateUpdateResult(result.Id, result.UserName);
         }
     }
 }
