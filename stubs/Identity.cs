@@ -5,7 +5,6 @@ using System.Net.Mail;
 using System.Net.Mime;
 using System.Threading.Tasks;
 using GALREVAN.ApplicationMng.Business.Models;
-using GALREVAN.Framework.ApiUtils.Authentication.AuthConfigs;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Common.Token;
@@ -132,13 +131,11 @@ namespace GALREVAN.Identity.Common
 
     public class IdentityEmail : IIdentityEmail
     {
-        private readonly AuthenticationSettings _authenticationSettings;
         private readonly IConfiguration _configuration;
         private readonly IUserService _userService;
 
-        public IdentityEmail(AuthenticationSettings authenticationSettings, IConfiguration configuration, IUserService userService)
+        public IdentityEmail(IConfiguration configuration, IUserService userService)
         {
-            _authenticationSettings = authenticationSettings;
             _configuration = configuration;
             _userService = userService;
         }
@@ -153,7 +150,7 @@ namespace GALREVAN.Identity.Common
         public async Task SendRecoverPasswordEmail(Guid applicationId, UserBaseModel user)
         {
             var tokenInfo = new TokenInfo { ObjectId = user.Id, DateTimeExpired = DateTime.Now.AddHours(24) };
-            string link = _configuration["Email:RecoverPasswordUrl"] + TokenHelpers.CreateToken(tokenInfo, _authenticationSettings.Jwt.Key);
+            string link = _configuration["Email:RecoverPasswordUrl"] + TokenHelpers.CreateToken(tokenInfo, _configuration["Authentication:Jwt:Key"]);
             using var client = new SmtpClient(_configuration["Email:Host"], _configuration.GetValue<int>("Email:Port"));
             string pickupDirectory = _configuration["Email:PickupDirectory"];
             if (!string.IsNullOrEmpty(pickupDirectory))
