@@ -78,7 +78,6 @@ namespace GALREVAN.Authentication.Tests
         [InlineData("", null, "NoInformation")]
         [InlineData("someone@example.com", "other", "ApplicationCodeIncorrect")]
         [InlineData("someone@example.com", null, "ApplicationIncorrect")]
-        [InlineData("nobody@example.com", "app", "UserNotFound")]
         public async Task ForgotPasswordAnswersItsErrors(string email, string applicationCode, string message)
         {
             var model = new ForgotPasswordModel { Email = email, ApplicationCode = applicationCode };
@@ -148,11 +147,16 @@ namespace GALREVAN.Authentication.Tests
 
         private async Task<string> ForgotPassword(IdmUser user)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, "/v1/account/forgot-password") { Content = JsonContent.Create(new { user.Email }) };
+            Assert.Equal(await Answer("nobody@example.com"), (await Answer(user.Email)).Replace(user.Email, "nobody@example.com"));
+            return await TokenFromEmail(user.Email);
+        }
+
+        private async Task<string> Answer(string email)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "/v1/account/forgot-password") { Content = JsonContent.Create(new { email }) };
             request.Headers.Add("X-ApplicationId", _factory.ApplicationId.ToString());
             HttpResponseMessage response = await _client.SendAsync(request);
-            Assert.Equal(user.Id, (await response.Content.ReadFromJsonAsync<ResponseUpdate>()).Id);
-            return await TokenFromEmail(user.Email);
+            return $"{response.StatusCode} {await response.Content.ReadAsStringAsync()}";
         }
 
         private IPasswordRecoveryManagerService Manager() =>

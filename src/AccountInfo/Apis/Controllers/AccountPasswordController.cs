@@ -113,14 +113,14 @@ namespace GALREVAN.Authentication.AccountInfo.Apis.Controllers
                 IdmUser idmUser = await _userService.FindUserByEmailAsync(applicationId, forgotPasswordModel.Email);
                 if (idmUser == null)
                 {
-                    throw new Exception("UserNotFound");
+                    return ResponseUtils.CreateUpdateResult(Guid.Empty, forgotPasswordModel.Email);
                 }
 
                 UserBaseModel userModel = AutoMapperUtils.AutoMap<IdmUser, UserBaseModel>(idmUser);
 
                 await _emailIdentity.SendRecoverPasswordEmail(applicationId, userModel);
 
-                return ResponseUtils.CreateUpdateResult(userModel.Id, userModel.Name);
+                return ResponseUtils.CreateUpdateResult(Guid.Empty, forgotPasswordModel.Email);
             });
 
             return result;
